@@ -1,0 +1,8 @@
+using System.Windows.Threading;
+
+namespace RalveNex
+{
+    public static partial class Language
+    {
+    }
+}
