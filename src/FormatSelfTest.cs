@@ -1666,7 +1666,7 @@ namespace RalveNex
 
         // Baut eine kleine BarTender-Datei: Kopf mit Metadaten, dahinter der
         // zlib-gepackte Objektteil.
-        private sealed class Fake
+        internal sealed class Fake
         {
             /// <summary>
             /// Records are appended in the order the methods are called; File later pads and packs

@@ -240,7 +240,7 @@ namespace RalveNex
                 }
                 // Lesen throws on any fault instead of returning null, so reaching the next line
                 // means a checked, non-empty catalog was loaded.
-                Geladen = Lesen(text, Updater.KeyXml);
+                Geladen = Lesen(text, Updater.UpdatePublicKeyXml);
                 AusDemNetz = Geladen != null && Geladen.Printers != null;
             }
             catch { Geladen = new Katalog { Version = 1, Printers = Eingebaut() }; }

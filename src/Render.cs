@@ -166,7 +166,7 @@ namespace RalveNex
             }
             catch (ArgumentException ex) { throw CodeFehler(i.Kind, text, ex); }
             catch (InvalidOperationException ex) { throw CodeFehler(i.Kind, text, ex); }
-            catch (FormatException ex) { throw CodeFehler(i.Kind, text, ex); }
+            catch (System.FormatException ex) { throw CodeFehler(i.Kind, text, ex); }
             catch (WriterException ex) { throw CodeFehler(i.Kind, text, ex); }
 
             // Once more than 64 bitmaps are held, the whole cache is emptied rather than evicting

@@ -686,7 +686,7 @@ namespace RalveNex
         /// Normalises line breaks to \n and drops all other control characters, tabs included. For
         /// example, "A\r\nB\tC" becomes "A\nBC".
         /// </summary>
-        static string Sane(string text)
+        internal static string Sane(string text)
         {
             if (text == null) return " ";
             string value = text.Replace("\r\n", "\n").Replace('\r', '\n');
@@ -738,7 +738,7 @@ namespace RalveNex
         /// <summary>
         /// Sets the final label size and then places each item inside it.
         /// </summary>
-        static void Frame(LabelDocument doc, List<string> warnings, string source)
+        internal static void Frame(LabelDocument doc, List<string> warnings, string source)
         {
             double right = 0, bottom = 0;
             foreach (var item in doc.Items)
