@@ -197,7 +197,7 @@ namespace RalveNex {
         throw new Exception("Die Fassungsangabe nennt keine gesicherte Adresse (https). Es wird nichts geladen.");
       }
       Directory.CreateDirectory(ordner);
-      string ziel = Path.Combine(ordner, "mitara-Label-Studio-" + info.Zahl.ToString(3) + "-Setup.exe");
+      string ziel = Path.Combine(ordner, "mitara-Label-Studio-" + info.Zahl.ToString(info.Zahl.Build < 0 ? 2 : 3) + "-Setup.exe");
       // A leftover file from an earlier attempt is removed first; if that fails, File.Create
       // overwrites it anyway.
       if (File.Exists(ziel)) {
