@@ -235,7 +235,7 @@ namespace RalveNex
             o.Kind = item.Kind;
 
             int left = o.FrameX + FrameInset, top = o.FrameY + FrameInset;
-            int column = o.AnchorMode < 0 ? 0 : o.AnchorMode % 3, row = o.AnchorMode < 0 ? 0 : o.AnchorMode / 3;
+            int column = o.AnchorMode % 3, row = o.AnchorMode / 3;
             item.X = left * Fmt.MilToMm;
             item.Y = top * Fmt.MilToMm;
             item.Width = Side(column, (double)o.X - left) * Fmt.MilToMm;

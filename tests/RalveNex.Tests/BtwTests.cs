@@ -138,7 +138,8 @@ namespace RalveNex.Tests
             Fake fake = new Fake();
             fake.Object("TextData", 0, 1000, 1000, 4, "Text 1", "Erster", 500, 500, false);
             fake.Object("TextData", 0, 1000, 1000, 4, "Text 2", "Zweiter", 500, 500, false);
-            byte[] body = Fmt.Inflate(fake.File(50, 40), Fmt.Find(fake.File(50, 40), new byte[] { 0x78, 0x9C }, 0), Fmt.MaxInflate);
+            byte[] file = fake.File(50, 40);
+            byte[] body = Fmt.Inflate(file, Fmt.Find(file, new byte[] { 0x78, 0x9C }, 0), Fmt.MaxInflate);
             // Break the name string of the first record: its marker is no longer a string.
             int name = Fmt.Find(body, System.Text.Encoding.Unicode.GetBytes("Text 1"), 0);
             body[name - 4] = 0;
