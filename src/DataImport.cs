@@ -452,9 +452,9 @@ namespace RalveNex
         {
             // Without a format code, only the built-in ids in DateFormatIds count as dates.
             if (String.IsNullOrEmpty(format)) return Array.IndexOf(DateFormatIds, formatId) >= 0;
-            // Bracketed groups and quoted literals are removed first, so a colour name or quoted
-            // text cannot count as a date letter.
-            String stripped = Regex.Replace(Regex.Replace(format, @"\[[^\]]*\]", ""), "\"[^\"]*\"", "");
+            // Bracketed groups, quoted literals and the general format word are removed first, so
+            // a colour name, quoted text or the "d" of "Standard" cannot count as a date letter.
+            String stripped = Regex.Replace(Regex.Replace(Regex.Replace(format, @"\[[^\]]*\]", ""), "\"[^\"]*\"", ""), "General|Standard", "", RegexOptions.IgnoreCase);
             return Regex.IsMatch(stripped, "[dmyhs]", RegexOptions.IgnoreCase);
         }
 

@@ -61,10 +61,10 @@ namespace RalveNex.Tests
                 Entry(zip, "xl/workbook.xml", "<workbook " + ns + " xmlns:r=\"http://schemas.openxmlformats.org/officeDocument/2006/relationships\"><sheets><sheet name=\"T\" sheetId=\"1\" r:id=\"rId1\"/></sheets></workbook>");
                 Entry(zip, "xl/_rels/workbook.xml.rels", "<Relationships xmlns=\"http://schemas.openxmlformats.org/package/2006/relationships\"><Relationship Id=\"rId1\" Target=\"worksheets/sheet1.xml\"/></Relationships>");
                 Entry(zip, "xl/sharedStrings.xml", "<sst " + ns + "><si><t>Artikel</t></si><si><r><t>Ab</t></r><r><t>lauf</t></r></si><si><t>PLZ</t></si><si><t>Tee</t></si></sst>");
-                Entry(zip, "xl/styles.xml", "<styleSheet " + ns + "><numFmts><numFmt numFmtId=\"164\" formatCode=\"00000\"/></numFmts><cellXfs><xf numFmtId=\"0\"/><xf numFmtId=\"14\"/><xf numFmtId=\"164\"/></cellXfs></styleSheet>");
+                Entry(zip, "xl/styles.xml", "<styleSheet " + ns + "><numFmts><numFmt numFmtId=\"164\" formatCode=\"00000\"/><numFmt numFmtId=\"165\" formatCode=\"Standard\"/></numFmts><cellXfs><xf numFmtId=\"0\"/><xf numFmtId=\"14\"/><xf numFmtId=\"164\"/><xf numFmtId=\"165\"/></cellXfs></styleSheet>");
                 Entry(zip, "xl/worksheets/sheet1.xml", "<worksheet " + ns + "><sheetData>"
-                    + "<row><c r=\"A1\" t=\"s\"><v>0</v></c><c r=\"B1\" t=\"s\"><v>1</v></c><c r=\"C1\" t=\"s\"><v>2</v></c><c r=\"D1\" t=\"inlineStr\"><is><t>Bio</t></is></c></row>"
-                    + "<row><c r=\"A2\" t=\"s\"><v>3</v></c><c r=\"B2\" s=\"1\"><v>46000</v></c><c r=\"C2\" s=\"2\"><v>1010</v></c><c r=\"D2\" t=\"b\"><v>1</v></c></row>"
+                    + "<row><c r=\"A1\" t=\"s\"><v>0</v></c><c r=\"B1\" t=\"s\"><v>1</v></c><c r=\"C1\" t=\"s\"><v>2</v></c><c r=\"D1\" t=\"inlineStr\"><is><t>Bio</t></is></c><c r=\"E1\" t=\"inlineStr\"><is><t>Menge</t></is></c></row>"
+                    + "<row><c r=\"A2\" t=\"s\"><v>3</v></c><c r=\"B2\" s=\"1\"><v>46000</v></c><c r=\"C2\" s=\"2\"><v>1010</v></c><c r=\"D2\" t=\"b\"><v>1</v></c><c r=\"E2\" s=\"3\"><v>42</v></c></row>"
                     + "</sheetData></worksheet>");
             }
             var rows = DataImport.Read(File("liste.xlsx", ms.ToArray()));
@@ -73,6 +73,7 @@ namespace RalveNex.Tests
             Assert.Equal(DateTime.FromOADate(46000).ToString("dd.MM.yyyy"), rows[0]["Ablauf"]);
             Assert.Equal("01010", rows[0]["PLZ"]);
             Assert.Equal("WAHR", rows[0]["Bio"]);
+            Assert.Equal("42", rows[0]["Menge"]);
             Assert.Contains("keine lesbare Excel-Datei", Assert.ThrowsAny<Exception>(() => DataImport.Read(File("kaputt.xlsx", new byte[] { 1, 2, 3 }))).Message);
         }
     }
