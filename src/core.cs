@@ -319,11 +319,13 @@ namespace RalveNex
         }
 
         /// <summary>
-        /// Never returns null: a missing index, a read error or a parse error all give an empty
-        /// list. Entries whose file no longer exists are filtered out, and since callers save the
-        /// list they got here, those entries vanish at the next write.
+        /// Never returns null: a missing index gives an empty list, and so do a read error or a
+        /// parse error, unless zumSpeichern is set: then they are thrown, so that a caller that
+        /// saves the list cannot overwrite an index it could not read. Entries whose file no
+        /// longer exists are filtered out, and since callers save the list they got here, those
+        /// entries vanish at the next write.
         /// </summary>
-        public static System.Collections.Generic.List<LabelItemFuerBibliothek> Liste()
+        public static System.Collections.Generic.List<LabelItemFuerBibliothek> Liste(bool zumSpeichern = false)
         {
             string ziel = System.IO.Path.Combine(Ordner(), "bibliothek.json");
             try
@@ -341,7 +343,7 @@ namespace RalveNex
                             zurueck.Add(e);
                 return zurueck;
             }
-            catch
+            catch when (!zumSpeichern)
             {
                 return new System.Collections.Generic.List<LabelItemFuerBibliothek>();
             }
@@ -414,7 +416,7 @@ namespace RalveNex
 
             // The index is read after copying. The group and pin of an earlier entry for the same
             // path carry over, while the viewed time is reset to now.
-            var liste = Liste();
+            var liste = Liste(true);
             string voll = System.IO.Path.GetFullPath(dateiPfad);
             LabelItemFuerBibliothek alt = liste.FirstOrDefault(x => x != null
                 && string.Equals(x.Pfad, voll, StringComparison.OrdinalIgnoreCase));
@@ -468,7 +470,7 @@ namespace RalveNex
         /// </summary>
         public static void Vergessen(LabelItemFuerBibliothek eintrag)
         {
-            var liste = Liste();
+            var liste = Liste(true);
             liste.RemoveAll(x => string.Equals(x.Pfad, eintrag.Pfad, StringComparison.OrdinalIgnoreCase));
             Store.Save(System.IO.Path.Combine(Ordner(), "bibliothek.json"), Store.Encode(liste));
             if (!string.IsNullOrEmpty(eintrag.Vorschau))

@@ -149,6 +149,11 @@ namespace RalveNex.Tests
                 Assert.Equal(new[] { a }, Bibliothek.Liste().Select(e => e.Pfad));
                 Assert.False(File.Exists(Path.Combine(library, "Preis.png")));
                 Assert.True(File.Exists(b));
+
+                File.WriteAllText(Path.Combine(library, "bibliothek.json"), "[{\"Pfad\":");
+                Assert.Empty(Bibliothek.Liste());
+                Assert.ThrowsAny<Exception>(() => Bibliothek.Vergessen(first));
+                Assert.Equal("[{\"Pfad\":", File.ReadAllText(Path.Combine(library, "bibliothek.json")));
             }
             finally { Bibliothek.Ordner = ordner; }
         }
