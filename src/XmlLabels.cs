@@ -252,17 +252,18 @@ namespace RalveNex
                 double width  = Points(Attribute(paper, "width"));
                 double height = Points(Attribute(paper, "height"));
                 // With automatic length the stated height is replaced by one derived from the
-                // print area, and a warning reports the result to one decimal.
+                // print area along the tape (x and width in landscape, y and height in portrait),
+                // and a warning reports the result to one decimal.
                 bool autoLength = "true".Equals(Attribute(paper, "autoLength"), StringComparison.OrdinalIgnoreCase);
+                bool landscape = "landscape".Equals(Attribute(paper, "orientation"), StringComparison.OrdinalIgnoreCase);
                 if (autoLength && background != null)
                 {
-                    height = Points(Attribute(background, "x")) + Points(Attribute(background, "width")) + Points("5.6pt");
+                    height = Points(Attribute(background, landscape ? "x" : "y")) + Points(Attribute(background, landscape ? "width" : "height")) + Points("5.6pt");
                     Fmt.Warn(warnings, 7, Language.L("Diese Datei nutzt die automatische Länge. Die Etikettenlänge wurde aus dem Inhalt auf {0} mm berechnet.", height.ToString("0.#")));
                 }
 
                 // Landscape swaps the axes; for example, paper of 62 × 100 mm becomes a document
                 // that is 100 mm wide and 62 mm high.
-                bool landscape = "landscape".Equals(Attribute(paper, "orientation"), StringComparison.OrdinalIgnoreCase);
                 if (landscape)
                 {
                     doc.Width  = height;

@@ -210,14 +210,16 @@ namespace RalveNex
                 else if (code == "BC" || code == "BE" || code == "BQ" || code == "B3" || code == "B8" || code == "BU" || code == "BX")
                 {
                     if (code == "BC") pendingBarcode = "Code128";
-                    else if (code == "BE" || code == "B8") pendingBarcode = "EAN13";
+                    else if (code == "BE") pendingBarcode = "EAN13";
+                    else if (code == "B8") pendingBarcode = "EAN8";
                     else if (code == "BQ") pendingBarcode = "QR";
                     else if (code == "B3") pendingBarcode = "Code39";
                     else { pendingBarcode = "Code128"; Fmt.CodeartErsetzt(warnings, "^" + code); }
                     // The second parameter is taken as the bar height whenever it is positive, for
-                    // every code in this branch.
+                    // every code in this branch but ^BQ and ^BX, where it is the QR model and the
+                    // Data Matrix module size.
                     var barH = Fmt.Number(Part(p, 1), 0);
-                    if (barH > 0) barHeight = barH;
+                    if (barH > 0 && code != "BQ" && code != "BX") barHeight = barH;
                     if (code == "BC" || code == "BE")
                     {
                         var printCode = Part(p, 2);
@@ -546,11 +548,11 @@ namespace RalveNex
                 {
                     var item = new LabelItem();
                     var sub = Part(p, 3).ToUpperInvariant();
-                    // A type starting with E3 becomes EAN13, 1 or 1E becomes Code39, and
+                    // A type starting with E3 becomes EAN13, 3 or 3C becomes Code39, and
                     // everything else becomes Code128.
-                    item.Kind = sub.StartsWith("E3", StringComparison.Ordinal) ? "EAN13" : (sub == "1" || sub == "1E" ? "Code39" : "Code128");
-                    // The replacement warning is skipped for 0, 3C and 9.
-                    if (item.Kind == "Code128" && sub != "0" && sub != "3C" && sub != "9") Fmt.CodeartErsetzt(warnings, sub);
+                    item.Kind = sub.StartsWith("E3", StringComparison.Ordinal) ? "EAN13" : (sub == "3" || sub == "3C" ? "Code39" : "Code128");
+                    // The replacement warning is skipped for 0, the Code 128 types 1 to 1E, and 9.
+                    if (item.Kind == "Code128" && sub != "0" && !sub.StartsWith("1", StringComparison.Ordinal) && sub != "9") Fmt.CodeartErsetzt(warnings, sub);
                     item.Text = quoted.Length == 0 ? "000123" : quoted;
                     if (item.Kind == "EAN13") item.Kind = Ean(item, warnings);
                     if (item.Kind == "Code39" && !Fmt.Code39Moeglich(item.Text))
