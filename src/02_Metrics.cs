@@ -58,9 +58,8 @@ namespace RalveNex
                 if (maxWidthMm > 0)
                 {
                     double widthPx = maxWidthMm * 96.0 / 25.4;
-                    // Fixing Width as well as the measure constraint makes the TextBlock wrap at
-                    // words inside that width.
-                    tb.Width = widthPx;
+                    // The measure constraint makes the TextBlock wrap at words inside that width,
+                    // while a shorter text keeps its own width.
                     tb.Measure(new Size(widthPx, double.PositiveInfinity));
                 }
                 else

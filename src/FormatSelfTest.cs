@@ -249,7 +249,7 @@ namespace RalveNex
             // EPL Line Mode: q, Q, A, B, X, LO und N
             string epl = "N\r\nq800\r\nQ400,24\r\n"
                        + "A30,20,0,3,1,1,N,\"Wiener Produkt\"\r\n"
-                       + "B30,80,0,1,2,4,100,B,\"000123\"\r\n"
+                       + "B30,80,0,3,2,4,100,B,\"000123\"\r\n"
                        + "X20,10,2,780,390\r\n"
                        + "LO30,200,300,4\r\n"
                        + "Y99\r\nP1\r\n";
@@ -649,9 +649,9 @@ namespace RalveNex
             // The import must return a document; it may not throw or give up on the whole file
             // because one entry is too large.
             check(result != null && result.Document != null, "ZIP-Bombe: die Datei wird gelesen, ohne abzustuerzen");
-            check(!result.Document.Items.Any(i => i.Kind == "Bild"), "ZIP-Bombe: das aufgeblaehte Bild wird nicht uebernommen");
+            check(result != null && result.Document != null && !result.Document.Items.Any(i => i.Kind == "Bild"), "ZIP-Bombe: das aufgeblaehte Bild wird nicht uebernommen");
             // The skipped image must be named in a warning that contains "Bildobjekt".
-            check(result.Warnings.Any(w => w.Contains("Bildobjekt")), "ZIP-Bombe: das uebersprungene Bild wird gemeldet");
+            check(result != null && result.Warnings.Any(w => w.Contains("Bildobjekt")), "ZIP-Bombe: das uebersprungene Bild wird gemeldet");
             // 32 << 20 is 32 MiB, below the 40 MiB the image would take if it were fully read and
             // kept.
             check(after - memory < 32 << 20, "ZIP-Bombe: der Arbeitsspeicher waechst dabei um weniger als 32 MB (" + ((after - memory) / 1024 / 1024) + " MB)");
@@ -759,7 +759,7 @@ namespace RalveNex
             List<byte> bom = new List<byte> { 0xEF, 0xBB, 0xBF };
             bom.AddRange(utf8);
             List<Dictionary<string, string>> c = DataImport.ReadCsv(DataImport.Decode(bom.ToArray()));
-            check(c[0]["Name"] == "Müsli Grüß", "CSV: UTF-8 mit Byte-Reihenfolge-Marke");
+            check(c.Count == 1 && c[0].ContainsKey("Name") && c[0]["Name"] == "Müsli Grüß", "CSV: UTF-8 mit Byte-Reihenfolge-Marke");
 
             // GetBytes adds no preamble, so this is UTF-16 little-endian without a mark, where
             // every ASCII character is followed by a zero byte.
