@@ -1,8 +1,0 @@
-using System.Windows.Threading;
-
-namespace RalveNex
-{
-    public static partial class Language
-    {
-    }
-}
