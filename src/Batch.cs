@@ -47,14 +47,14 @@ namespace RalveNex
             var collected = new List<string>();
             // An explicit stack instead of recursion: folders are popped last in, first out, so
             // the walk is depth first and a deep tree cannot overflow the call stack.
-            var missing = new Stack<string>();
-            missing.Push(folder);
+            var pending = new Stack<string>();
+            pending.Push(folder);
             bool root = true;
             // Collection stops once more than 100,000 paths are held; the check runs between
             // folders.
-            while (missing.Count > 0 && collected.Count <= 100000)
+            while (pending.Count > 0 && collected.Count <= 100000)
             {
-                string current = missing.Pop();
+                string current = pending.Pop();
                 try { collected.AddRange(Directory.GetFiles(current)); }
                 catch (UnauthorizedAccessException)
                 {
@@ -78,7 +78,7 @@ namespace RalveNex
                             // cannot be read.
                             try { if ((File.GetAttributes(sub) & FileAttributes.ReparsePoint) != 0) continue; }
                             catch { continue; }
-                            missing.Push(sub);
+                            pending.Push(sub);
                         }
                     }
                     catch (UnauthorizedAccessException) { }

@@ -126,7 +126,7 @@ namespace RalveNex
             };
             // Zeile, in der der zuletzt begonnene Text in Anführungszeichen beginnt:
             // ein Anführungszeichen, das nie wieder schließt, frisst sonst den Rest der Datei.
-            Int32 rihe = 1, rowOf = 1;
+            Int32 line = 1, quoteLine = 1;
             for (Int32 i = 0; i < text.Length; i++)
             {
                 Char c = text[i];
@@ -143,7 +143,7 @@ namespace RalveNex
                         if (i + 1 < text.Length && text[i + 1] == '"') { cell.Append('"'); i++; }
                         else inq = false;
                     }
-                    else if (cell.ToString().Trim().Length == 0) { cell.Clear(); inq = true; rowOf = rihe; }
+                    else if (cell.ToString().Trim().Length == 0) { cell.Clear(); inq = true; quoteLine = line; }
                     else cell.Append('"');
                 }
                 else if (c == sep && !inq) { row.Add(cell.ToString()); cell.Clear(); }
@@ -151,13 +151,13 @@ namespace RalveNex
                 {
                     // CRLF is consumed as one line break, and a lone CR or LF also ends a row.
                     if (c == '\r' && i + 1 < text.Length && text[i + 1] == '\n') i++;
-                    endRow(); rihe++;
+                    endRow(); line++;
                 }
-                else { if (c == '\n') rihe++; cell.Append(c); }
+                else { if (c == '\n') line++; cell.Append(c); }
             }
             // The reported line is the one where the unclosed quote started, counted in physical
             // lines including line breaks inside earlier quoted values.
-            if (inq) throw new Exception(Language.L("In Zeile {0} der Liste beginnt ein Text in Anführungszeichen, der nirgends endet. Prüfe die Zeile in Excel oder im Editor.", rowOf));
+            if (inq) throw new Exception(Language.L("In Zeile {0} der Liste beginnt ein Text in Anführungszeichen, der nirgends endet. Prüfe die Zeile in Excel oder im Editor.", quoteLine));
             // The last row is flushed here because the text need not end with a line break.
             endRow();
             return Map(rows);
@@ -286,8 +286,8 @@ namespace RalveNex
                     {
                         // Entries without a numFmtId are skipped rather than stored under a
                         // guessed key.
-                        Int32 id2 = (Int32?)numFmt.Attribute("numFmtId") ?? -1;
-                        if (id2 >= 0) numberFormats[id2] = (String)numFmt.Attribute("formatCode");
+                        Int32 numFmtId = (Int32?)numFmt.Attribute("numFmtId") ?? -1;
+                        if (numFmtId >= 0) numberFormats[numFmtId] = (String)numFmt.Attribute("formatCode");
                     }
                     XElement xfs = styles.Root.Element(ns + "cellXfs");
                     if (xfs != null) cellFormats = xfs.Elements().Select(

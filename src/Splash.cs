@@ -328,10 +328,10 @@ namespace RalveNex
 				Zeigen();
 				return;
 			}
-			var rest = (DateTime.UtcNow - shown).TotalMilliseconds;
-			if (rest >= MindestensMs) { Fertig(); return; }
+			var gezeigt = (DateTime.UtcNow - shown).TotalMilliseconds;
+			if (gezeigt >= MindestensMs) { Fertig(); return; }
 			if (status != null) status.Text = Language.L("Bereit. Das Fenster öffnet gleich …");
-			var timer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(MindestensMs - rest) };
+			var timer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(MindestensMs - gezeigt) };
 			timer.Tick += delegate { timer.Stop(); Fertig(); };
 			timer.Start();
 		}

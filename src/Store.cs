@@ -130,11 +130,11 @@ namespace RalveNex {
           }
           throw new Exception(Language.L("{0} gibt es nicht. Genutzt werden {{Eingabe1}} bis {{Eingabe3}} – mehr bietet das Etikett nicht.", "{Eingabe" + no + "}"));
         }
-        string wert2;
+        string feldwert;
         if (row != null) {
           // The exact key is tried first, then the first key that matches after trimming and
           // ignoring case, in the dictionary's enumeration order.
-          if (row.TryGetValue(name, out wert2)) return wert2;
+          if (row.TryGetValue(name, out feldwert)) return feldwert;
           foreach (KeyValuePair<string, string> e in row)
             if (string.Equals((e.Key ?? "").Trim(), name, StringComparison.OrdinalIgnoreCase)) return e.Value;
         }

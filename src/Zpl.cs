@@ -184,13 +184,13 @@ namespace RalveNex
                 else if (code.Length == 2 && code[0] == 'A')
                 {
                     // Rotation is only reported. Items are always created unrotated.
-                    if (TurnedF(Part(p, 0))) rotated = true;
+                    if (Turned(Part(p, 0))) rotated = true;
                     fontHeight = Fmt.Number(Part(p, 1), 0);
                     fontWidth = Fmt.Number(Part(p, 2), 0);
                 }
                 else if (code == "FW")
                 {
-                    if (TurnedF(Part(p, 0))) rotated = true;
+                    if (Turned(Part(p, 0))) rotated = true;
                 }
                 else if (code == "CF")
                 {
@@ -382,7 +382,7 @@ namespace RalveNex
         }
 
         // Die Ausrichtungen R, I und B sind gedreht.
-        private static bool TurnedF(string field)
+        private static bool Turned(string field)
         {
             // Only the first character counts, so N, an empty value or any other letter counts as
             // not rotated.
