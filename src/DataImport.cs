@@ -234,7 +234,7 @@ namespace RalveNex
             var settings = new XmlReaderSettings { DtdProcessing = DtdProcessing.Prohibit, XmlResolver = null };
             // The entry is read through Fmt.Capped with a 64 MiB limit and a message before
             // parsing.
-            try { using (var s = entry.Open()) using (var m = new MemoryStream(Fmt.Capped(s, 64L * 1024 * 1024, "Die Excel-Datei ist nach dem Entpacken zu groß.")))
+            try { using (var s = entry.Open()) using (var m = new MemoryStream(Fmt.Capped(s, Fmt.MaxInflate, "Die Excel-Datei ist nach dem Entpacken zu groß.")))
                     using (var xr = XmlReader.Create(m, settings)) return XDocument.Load(xr); }
             catch (XmlException) { throw new Exception(Language.L("Die Excel-Datei ist beschädigt: „{0}“ enthält kein gültiges XML.", name)); }
             catch (InvalidDataException) { throw new Exception(Language.L("Die Excel-Datei ist beschädigt und ließ sich nicht entpacken.")); }

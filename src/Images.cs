@@ -14,7 +14,7 @@ namespace RalveNex
         {
             if (Fmt.ImageKind(data, 0) == null)
                 throw new Exception("Diese Datei ist kein Bild im Format PNG, JPEG, BMP oder GIF.");
-            if (data.Length > 20 * 1024 * 1024)
+            if (data.Length > Fmt.MaxImage)
                 throw new Exception("Das Bild ist groesser als 20 MB und wird nicht eingefuegt.");
 
             // Aufloesung feststellen (nur DPI-Angaben zwischen 50 und 2400 werden verwendet)
@@ -40,7 +40,7 @@ namespace RalveNex
             }
             // This also catches sizes from a valid DPI that fall outside the limits, such as 10 px
             // at 300 DPI, which gives 0.85 mm.
-            if (wmm < 5 || hmm < 5 || wmm > 500 || hmm > 1000)
+            if (wmm < 5 || hmm < 5 || wmm > Fmt.MaxWidth || hmm > Fmt.MaxHeight)
             {
                 // Laengere Seite auf 100 mm setzen, Seitenverhaeltnis beibehalten
                 double ar = (double)pw / ph;
@@ -52,8 +52,8 @@ namespace RalveNex
             }
             // Clamping still matters after the fallback: an aspect ratio of 40 gives a 2.5 mm
             // height, which is raised to 5 mm and stretches the picture.
-            doc.Width = Math.Round(Fmt.Clamp(wmm, 5, 500), 2);
-            doc.Height = Math.Round(Fmt.Clamp(hmm, 5, 1000), 2);
+            doc.Width = Math.Round(Fmt.Clamp(wmm, 5, Fmt.MaxWidth), 2);
+            doc.Height = Math.Round(Fmt.Clamp(hmm, 5, Fmt.MaxHeight), 2);
 
             LabelItem item = new LabelItem();
             item.Kind = "Bild";

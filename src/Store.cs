@@ -209,8 +209,8 @@ namespace RalveNex {
     }
     public static void Validate(LabelDocument d) {
       if (d == null || d.Version != 1 ||
-          !Finite(d.Width) || !Finite(d.Height) || d.Width < 5 || d.Width > 500 || d.Height < 5 || d.Height > 1000 ||
-          d.Items == null || d.Items.Count > 500)
+          !Finite(d.Width) || !Finite(d.Height) || d.Width < 5 || d.Width > Fmt.MaxWidth || d.Height < 5 || d.Height > Fmt.MaxHeight ||
+          d.Items == null || d.Items.Count > Fmt.MaxItems)
         throw new Exception("Ungültiges Vorlagenformat oder unzulässige Etikettengröße.");
       // Seitenmaße der Originalvorlage: nur passend zum Etikett behalten, sonst verwerfen.
       if (!Finite(d.VorlagenSeiteBreite) || !Finite(d.VorlagenSeiteHoehe) || d.VorlagenSeiteBreite < d.Width || d.VorlagenSeiteBreite > d.Width + 20 || Math.Abs(d.VorlagenSeiteHoehe - d.Height) > 0.05) {

@@ -259,7 +259,7 @@ namespace RalveNex
                 if (autoLength && background != null)
                 {
                     height = Points(Attribute(background, landscape ? "x" : "y")) + Points(Attribute(background, landscape ? "width" : "height")) + Points("5.6pt");
-                    Fmt.Warn(warnings, 7, Language.L("Diese Datei nutzt die automatische Länge. Die Etikettenlänge wurde aus dem Inhalt auf {0} mm berechnet.", height.ToString("0.#")));
+                    Fmt.Warn(warnings, Fmt.Minor, Language.L("Diese Datei nutzt die automatische Länge. Die Etikettenlänge wurde aus dem Inhalt auf {0} mm berechnet.", height.ToString("0.#")));
                 }
 
                 // Landscape swaps the axes; for example, paper of 62 × 100 mm becomes a document
@@ -439,7 +439,7 @@ namespace RalveNex
                     // Whitespace is removed before decoding. The bytes are accepted only when they
                     // are longer than 16 bytes, below the 20 MiB ceiling, and recognised by
                     // Fmt.ImageKind.
-                    if (bytes.Length > 16 && bytes.Length < 20971520 && Fmt.ImageKind(bytes, 0) != null) return bytes;
+                    if (bytes.Length > 16 && bytes.Length < Fmt.MaxImage && Fmt.ImageKind(bytes, 0) != null) return bytes;
                 }
                 catch (FormatException) { }
             }
@@ -447,9 +447,6 @@ namespace RalveNex
             // Plain XML has no package, so a referenced image cannot be found.
             if (zip == null) return null;
 
-            // Same ceiling as an inline image: one oversized or decompression-bomb
-            // entry must not grow memory without limit.
-            const long MaxImage = 20L * 1024 * 1024;
             // Every descendant with a fileName attribute is a candidate, tried in document order
             // until one yields a usable image.
             foreach (XElement reference in element.Descendants())
@@ -472,7 +469,9 @@ namespace RalveNex
                     {
                         using (Stream stream = entry.Open())
                         {
-                            byte[] bytes = Fmt.CappedOrNull(stream, MaxImage);
+                            // Same ceiling as an inline image: one oversized or decompression-bomb
+                            // entry must not grow memory without limit.
+                            byte[] bytes = Fmt.CappedOrNull(stream, Fmt.MaxImage);
                             if (bytes != null && bytes.Length > 16 && Fmt.ImageKind(bytes, 0) != null) return bytes;
                         }
                     }
@@ -566,7 +565,7 @@ namespace RalveNex
                     doc.Height = height;
                 }
                 else if (name.Length > 0)
-                    Fmt.Warn(warnings, 7, Language.L("Die Etikettensorte „{0}“ ist hier nicht hinterlegt. Die Größe wurde aus der Lage der Objekte geschätzt - bitte prüfen.", name));
+                    Fmt.Warn(warnings, Fmt.Minor, Language.L("Die Etikettensorte „{0}“ ist hier nicht hinterlegt. Die Größe wurde aus der Lage der Objekte geschätzt - bitte prüfen.", name));
             }
 
             // Each ObjectInfo without Bounds, or without a content element beside it, is skipped
@@ -637,7 +636,7 @@ namespace RalveNex
                     // Rejects data that is missing, not Base64, shorter than 16 bytes, over 20
                     // MiB, or not recognised by Fmt.ImageKind; the object is dropped with a
                     // warning.
-                    if (pixels == null || pixels.Length < 16 || pixels.Length > 20971520 || Fmt.ImageKind(pixels, 0) == null) { Fmt.BildUnlesbar(warnings); continue; }
+                    if (pixels == null || pixels.Length < 16 || pixels.Length > Fmt.MaxImage || Fmt.ImageKind(pixels, 0) == null) { Fmt.BildUnlesbar(warnings); continue; }
                     item.Kind = "Bild";
                     item.Text = "";
                     item.ImageData = Convert.ToBase64String(pixels);
@@ -752,8 +751,8 @@ namespace RalveNex
             // A width outside 5–500 mm, or a height outside 5–1000 mm, is replaced by the objects'
             // extent plus 3 mm, clamped. For example, a rightmost edge at 47 mm gives 50 mm, and
             // one at 10 mm gives the minimum of 20.
-            if (doc.Width  < 5 || doc.Width  > 500) { doc.Width  = Fmt.Clamp(right  + 3, 20, 500); guessed = true; }
-            if (doc.Height < 5 || doc.Height > 1000) { doc.Height = Fmt.Clamp(bottom + 3, 20, 1000); guessed = true; }
+            if (doc.Width  < 5 || doc.Width  > Fmt.MaxWidth) { doc.Width  = Fmt.Clamp(right  + 3, 20, Fmt.MaxWidth); guessed = true; }
+            if (doc.Height < 5 || doc.Height > Fmt.MaxHeight) { doc.Height = Fmt.Clamp(bottom + 3, 20, Fmt.MaxHeight); guessed = true; }
             doc.Width = Math.Round(doc.Width, 2);
             doc.Height = Math.Round(doc.Height, 2);
 

@@ -109,13 +109,13 @@ namespace RalveNex
             // becomes 101.5.
             if (m.Success && m.Groups[1].Value == "B") dpi = dpi / 2;
 
-            Fmt.Warn(warnings, 3, dpiKnown ?
+            Fmt.Warn(warnings, Fmt.Important, dpiKnown ?
                 Language.L("ZPL nennt die Auflösung des Druckers nicht. Es wurde mit {0} dpi gerechnet, abgeleitet aus der Druckbreite ^PW{1}. Löst der Drucker anders auf, stimmt keines der Maße.", dpi.ToString("0"), printWidth.ToString("0")) :
                 Language.L("ZPL nennt die Auflösung des Druckers nicht. Es wurde mit {0} dpi gerechnet. Löst der Drucker anders auf, stimmt keines der Maße.", dpi.ToString("0")));
             // Width falls back to 100 mm and height to 60 mm. A missing command gives 0 dots and
             // therefore always takes the fallback.
-            doc.Width = Size(printWidth, dpi, 100, 500, warnings, true);
-            doc.Height = Size(labelLength, dpi, 60, 1000, warnings, false);
+            doc.Width = Size(printWidth, dpi, 100, Fmt.MaxWidth, warnings, true);
+            doc.Height = Size(labelLength, dpi, 60, Fmt.MaxHeight, warnings, false);
 
             // Zustand, der zwischen ^FO/^A/^CF/^BC und ^FD weitergegeben wird.
             double originX = 0, originY = 0;
@@ -487,11 +487,11 @@ namespace RalveNex
             var guessed = GuessDpi(printWidth);
             var dpiKnown = guessed > 0;
             var dpi = dpiKnown ? guessed : DefaultDpi;
-            Fmt.Warn(warnings, 3, dpiKnown ?
+            Fmt.Warn(warnings, Fmt.Important, dpiKnown ?
                 Language.L("EPL nennt die Auflösung des Druckers nicht. Es wurde mit {0} dpi gerechnet, abgeleitet aus der Druckbreite q{1}. Löst der Drucker anders auf, stimmt keines der Maße.", dpi.ToString("0"), printWidth.ToString("0")) :
                 Language.L("EPL nennt die Auflösung des Druckers nicht. Es wurde mit {0} dpi gerechnet. Löst der Drucker anders auf, stimmt keines der Maße.", dpi.ToString("0")));
-            doc.Width = Size(printWidth, dpi, 100, 500, warnings, true);
-            doc.Height = Size(labelLength, dpi, 60, 1000, warnings, false);
+            doc.Width = Size(printWidth, dpi, 100, Fmt.MaxWidth, warnings, true);
+            doc.Height = Size(labelLength, dpi, 60, Fmt.MaxHeight, warnings, false);
 
             var skipped = new List<string>();
             bool capped = false, rotated = false;
