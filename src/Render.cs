@@ -221,7 +221,7 @@ namespace RalveNex
                 if (t.Length > 0)
                 {
                     if (!t.All(ch => ch >= '0' && ch <= '9') || (t.Length % 2 == 1 && t.Length != 13))
-                        throw new Exception(Language.L("Ein ITF-14 hat genau 14 Ziffern – oder 13, dann setzen wir die Prüfziffer selbst. „{0}“ hat {1} Zeichen.", new object[] { t, t.Length }));
+                        throw new Exception(Language.L("Ein ITF-14 hat genau 14 Ziffern – oder 13, dann setzen wir die Prüfziffer selbst. „{0}“ hat {1} Zeichen.", t, t.Length));
                 }
                 // Only ITF-14 is checked against trimmed text; the other kinds are measured
                 // exactly as given, so surrounding spaces skip the check-digit test.
@@ -232,7 +232,7 @@ namespace RalveNex
             int richtig = Mod10(text.Substring(0, laenge - 1));
             if (text[laenge - 1] - '0' != richtig)
                 throw new Exception(Language.L("Die letzte Ziffer von {0} ist die Prüfziffer – richtig wäre {1}, nicht {2}. Prüfe die Nummer, oder tippe nur die ersten {3} Ziffern ein: Die Prüfziffer setzen wir dann selbst.",
-                    new object[] { text, richtig, text[laenge - 1], laenge - 1 }));
+                    text, richtig, text[laenge - 1], laenge - 1));
         }
 
         /// <summary>
@@ -246,13 +246,13 @@ namespace RalveNex
             string meldung = ex.Message ?? "";
             string name = Friendly(kind);
             if (meldung.IndexOf("checksum", StringComparison.OrdinalIgnoreCase) >= 0)
-                return new Exception(Language.L("Die Prüfziffer von {0} stimmt nicht. Prüfe die Nummer, oder lass die letzte Ziffer weg – sie wird dann ergänzt.", new object[] { Kurz(text) }));
+                return new Exception(Language.L("Die Prüfziffer von {0} stimmt nicht. Prüfe die Nummer, oder lass die letzte Ziffer weg – sie wird dann ergänzt.", Kurz(text)));
             Match m = Regex.Match(meldung, "should be (.+?) digits long, but got (\\d+)", RegexOptions.IgnoreCase);
             if (m.Success)
-                return new Exception(Language.L("{0} braucht {1} Ziffern, eingegeben sind {2}.", new object[] { name, m.Groups[1].Value.Replace(" or ", "/"), m.Groups[2].Value }));
+                return new Exception(Language.L("{0} braucht {1} Ziffern, eingegeben sind {2}.", name, m.Groups[1].Value.Replace(" or ", "/"), m.Groups[2].Value));
             if (meldung.IndexOf("digit", StringComparison.OrdinalIgnoreCase) >= 0)
-                return new Exception(Language.L("{0} darf nur Ziffern enthalten.", new object[] { name }));
-            return new Exception(Language.L("{0} lässt sich aus „{1}“ nicht erzeugen. Prüfe Länge und erlaubte Zeichen – der Hinweis unter dem Eingabefeld nennt sie.", new object[] { name, Kurz(text) }));
+                return new Exception(Language.L("{0} darf nur Ziffern enthalten.", name));
+            return new Exception(Language.L("{0} lässt sich aus „{1}“ nicht erzeugen. Prüfe Länge und erlaubte Zeichen – der Hinweis unter dem Eingabefeld nennt sie.", name, Kurz(text)));
         }
 
         /// <summary>
@@ -293,7 +293,7 @@ namespace RalveNex
             }
             if (fehlend.Count > 0)
                 warnungen.Add(Language.L("Diese Schriften gibt es auf diesem Rechner nicht; gedruckt wird mit Segoe UI: {0}. Auf dem Rechner, auf dem das Etikett entstanden ist, sah es anders aus.",
-                    new object[] { String.Join(", ", fehlend.ToArray()) }));
+                    String.Join(", ", fehlend.ToArray())));
             if (dpi < 72) return warnungen;
 
             double faktor = skalierung > 0 ? skalierung : 1;
@@ -340,7 +340,7 @@ namespace RalveNex
             }
             if (zuFein.Count > 0)
                 warnungen.Add(Language.L("Diese Strichcodes werden so fein, dass der Drucker sie nicht sauber setzen kann - ein Modul bekommt weniger als zwei Druckpunkte: {0}. Mach sie breiter oder kürze ihren Inhalt, sonst liest der Scanner sie nur manchmal.",
-                    new object[] { String.Join("; ", zuFein.ToArray()) }));
+                    String.Join("; ", zuFein.ToArray())));
             return warnungen;
         }
 
@@ -395,7 +395,7 @@ namespace RalveNex
                 writer.Format = FormatOf(kind == "GS1_128" ? "Code128" : kind);
                 writer.Options = new EncodingOptions { Width = 1, Height = 1, Margin = 0, PureBarcode = true };
                 ErrorCorrectionLevel stufe = kind == "QR" ? QrStufe(ecc) : null;
-                if ((object)stufe != null)
+                if (stufe != null)
                     writer.Options.Hints[EncodeHintType.ERROR_CORRECTION] = stufe;
                 if (kind == "ITF14") text = ItfInhalt(text);
                 PixelData pixels = writer.Write(kind == "GS1_128" ? "ñ" + text : text);
@@ -441,7 +441,7 @@ namespace RalveNex
                 {
                     int index = Code39Zeichen.IndexOf(z);
                     if (index < 0)
-                        throw new Exception(Language.L("Das Zeichen „{0}“ gibt es in Code 39 nicht. Erlaubt sind Großbuchstaben, Ziffern, Leerzeichen und - . $ / + %.", new object[] { z }));
+                        throw new Exception(Language.L("Das Zeichen „{0}“ gibt es in Code 39 nicht. Erlaubt sind Großbuchstaben, Ziffern, Leerzeichen und - . $ / + %.", z));
                     muster = Code39Muster[index];
                 }
                 for (int e = 0; e < 9; e++)
@@ -578,7 +578,7 @@ namespace RalveNex
             if (i.Kind == "QR")
             {
                 ErrorCorrectionLevel ecl = QrStufe(i.Ecc);
-                if ((object)ecl != null)
+                if (ecl != null)
                     writer.Options.Hints[EncodeHintType.ERROR_CORRECTION] = ecl;
             }
             writer.Options.Width = 1;
@@ -1113,7 +1113,7 @@ namespace RalveNex
                     double hoehe = unten - oben;
                     if (breite > 0.5 && hoehe > 0.5)
                         ergebnis.Add(Language.L("{0} und {1} überlappen sich um {2} × {3} mm.",
-                            new object[] { Label(p), Label(q), breite.ToString("0.#"), hoehe.ToString("0.#") }));
+                            Label(p), Label(q), breite.ToString("0.#"), hoehe.ToString("0.#")));
                 }
             }
             return ergebnis;
@@ -1254,7 +1254,7 @@ namespace RalveNex
                     {
                         Inhalt = i,
                         Art = "aussen",
-                        Text = Language.L("{0} ragt über den Rand des Etiketts.", new object[] { Beschreibung(i, row, num, d.SequenceDigits) })
+                        Text = Language.L("{0} ragt über den Rand des Etiketts.", Beschreibung(i, row, num, d.SequenceDigits))
                     });
                 }
                 if (i.Kind == "Text")
@@ -1272,8 +1272,8 @@ namespace RalveNex
                             Inhalt = i,
                             Art = "hoehe",
                             Text = i.SchriftAnpassen
-                                ? Language.L("„{0}“ passt auch mit {1} pt nicht in seinen Rahmen.", new object[] { Kurz(tb.Text), KleinsteSchrift })
-                                : Language.L("„{0}“ ist zu lang für seinen Rahmen.", new object[] { Kurz(tb.Text) })
+                                ? Language.L("„{0}“ passt auch mit {1} pt nicht in seinen Rahmen.", Kurz(tb.Text), KleinsteSchrift)
+                                : Language.L("„{0}“ ist zu lang für seinen Rahmen.", Kurz(tb.Text))
                         });
                     }
                 }
@@ -1284,7 +1284,7 @@ namespace RalveNex
                 {
                     Inhalt = i,
                     Art = "fehler",
-                    Text = Language.L("{0}: {1}", new object[] { Beschreibung(i, row, num, d.SequenceDigits), Language.L(ex.Message) })
+                    Text = Language.L("{0}: {1}", Beschreibung(i, row, num, d.SequenceDigits), Language.L(ex.Message))
                 });
             }
             return befunde;
@@ -1306,8 +1306,8 @@ namespace RalveNex
             {
                 text = i.Text;
             }
-            if (i.Kind == "Text") return Language.L("„{0}“", new object[] { Kurz(text) });
-            if (IsBarcode(i.Kind)) return Language.L("{0} „{1}“", new object[] { Friendly(i.Kind), Kurz(text) });
+            if (i.Kind == "Text") return Language.L("„{0}“", Kurz(text));
+            if (IsBarcode(i.Kind)) return Language.L("{0} „{1}“", Friendly(i.Kind), Kurz(text));
             return Language.L(i.Kind);
         }
 

@@ -175,19 +175,17 @@ namespace RalveNex {
         // has a query, so each request URL is unique; the timeout is 8 seconds.
         json = c.DownloadString(ManifestUrl + (ManifestUrl.IndexOf('?') < 0 ? "?" : "&") + "t=" + DateTime.UtcNow.Ticks);
       }
-      {
-        Info info = Parse(json);
-        // Unlike Parse, Check also requires a download URL.
-        if (string.IsNullOrWhiteSpace(info.Url)) {
-          throw new Exception(Language.L("Die Update-Datei auf 1.wien ist unvollständig."));
-        }
-        // Equal or older releases yield null; a payload version that cannot be parsed becomes 0.0
-        // and so also yields null.
-        if (info.Zahl <= Current) {
-          return null;
-        }
-        return info;
+      Info info = Parse(json);
+      // Unlike Parse, Check also requires a download URL.
+      if (string.IsNullOrWhiteSpace(info.Url)) {
+        throw new Exception(Language.L("Die Update-Datei auf 1.wien ist unvollständig."));
       }
+      // Equal or older releases yield null; a payload version that cannot be parsed becomes 0.0
+      // and so also yields null.
+      if (info.Zahl <= Current) {
+        return null;
+      }
+      return info;
     }
 
     /// Lädt die Datei und prüft sie gegen die Prüfsumme der Fassungsangabe. Liefert den Pfad.
@@ -235,20 +233,18 @@ namespace RalveNex {
           }
         }
       }
-      {
-        // The hash is computed after all streams are closed, so it covers the complete file.
-        string summe = Hash(ziel);
-        // Hash yields uppercase hex while the signed value may use either case; a missing Sha256
-        // never matches, so the file is then deleted.
-        if (!string.Equals(summe, info.Sha256, StringComparison.OrdinalIgnoreCase)) {
-          try { File.Delete(ziel); } catch { }
-          throw new Exception(Language.L("Die heruntergeladene Datei stimmt nicht mit der veröffentlichten Prüfsumme überein. Bitte die neue Fassung von {0} laden.", Seite));
-        }
-        // Removes the Zone.Identifier alternate data stream if present; errors such as a missing
-        // stream are ignored.
-        try { File.Delete(ziel + ":Zone.Identifier"); } catch { }
-        return ziel;
+      // The hash is computed after all streams are closed, so it covers the complete file.
+      string summe = Hash(ziel);
+      // Hash yields uppercase hex while the signed value may use either case; a missing Sha256
+      // never matches, so the file is then deleted.
+      if (!string.Equals(summe, info.Sha256, StringComparison.OrdinalIgnoreCase)) {
+        try { File.Delete(ziel); } catch { }
+        throw new Exception(Language.L("Die heruntergeladene Datei stimmt nicht mit der veröffentlichten Prüfsumme überein. Bitte die neue Fassung von {0} laden.", Seite));
       }
+      // Removes the Zone.Identifier alternate data stream if present; errors such as a missing
+      // stream are ignored.
+      try { File.Delete(ziel + ":Zone.Identifier"); } catch { }
+      return ziel;
     }
 
     /// SHA-256 in Großbuchstaben hexadezimal.

@@ -202,7 +202,6 @@ namespace RalveNex
                 else if (code == "BY")
                 {
                     moduleWidth = Fmt.Number(Part(p, 0), 2);
-                    var ratio = Fmt.Number(Part(p, 1), 3);
                     var height = Fmt.Number(Part(p, 2), 0);
                     // A bar height of zero or less keeps the earlier value.
                     if (height > 0) barHeight = height;
