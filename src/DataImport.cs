@@ -420,7 +420,7 @@ namespace RalveNex
 
             // Copies the code into a .NET format. Quoted text and backslash escapes pass through
             // unchanged, while "_" and "*" are dropped together with the character after them.
-            var erg = new System.Text.StringBuilder();
+            var erg = new StringBuilder();
             Boolean drinnen = false;
             for (Int32 i = 0; i < ohneCodes.Length; i++)
             {

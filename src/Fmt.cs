@@ -100,7 +100,7 @@ namespace RalveNex
                 if (Match(d, i, pattern)) return i;
             return -1;
         }
-        public static byte[] Ascii(string s) { return System.Text.Encoding.ASCII.GetBytes(s); }
+        public static byte[] Ascii(string s) { return Encoding.ASCII.GetBytes(s); }
 
         /// <summary>zlib ist nicht vertrauenswürdig: eine kleine Datei kann den
         /// Arbeitsspeicher füllen. Die Obergrenze greift beim Entpacken

@@ -549,7 +549,7 @@ namespace RalveNex
             var img = new System.Windows.Controls.Image
             {
                 Source = bild,
-                Stretch = System.Windows.Media.Stretch.Fill,
+                Stretch = Stretch.Fill,
                 Width = bild.PixelWidth * 96.0 / dpi,
                 Height = i.Height * Mm,
                 HorizontalAlignment = HorizontalAlignment.Center,
@@ -569,7 +569,7 @@ namespace RalveNex
         {
             if (BreitCode39(i)) return Code39Bild(i, text);
 
-            ZXing.BarcodeWriterPixelData writer = new ZXing.BarcodeWriterPixelData();
+            BarcodeWriterPixelData writer = new BarcodeWriterPixelData();
             writer.Format = FormatOf(i.Kind == "GS1_128" ? "Code128" : i.Kind);
             // GS1-128 is written as Code 128 with a leading "ñ" added to the content; Modulzahl
             // adds the same prefix, so both count the same modules.
@@ -584,7 +584,7 @@ namespace RalveNex
             writer.Options.Width = 1;
             writer.Options.Height = 1;
 
-            ZXing.Rendering.PixelData pixels = writer.Write(inhalt);
+            PixelData pixels = writer.Write(inhalt);
 
             int zielBreitePx = Side(i.Width);
             int zielHoehePx = Side(i.Height);
@@ -607,7 +607,7 @@ namespace RalveNex
             else
                 writer.Options.Height = Math.Max(1, (int)Math.Round(writer.Options.Width * i.Height / Math.Max(0.01, i.Width)));
 
-            ZXing.Rendering.PixelData output = writer.Write(inhalt);
+            PixelData output = writer.Write(inhalt);
             BitmapSource bmp = BitmapSource.Create(output.Width, output.Height, 96, 96, PixelFormats.Bgra32, null, output.Pixels, output.Width * 4);
             bmp.Freeze();
             return bmp;
@@ -757,7 +757,7 @@ namespace RalveNex
             }
             else if (i.Kind == "Logo" || i.Kind == "Bild")
             {
-                el = new System.Windows.Controls.Image { Source = Embedded(i.ImageData), Stretch = System.Windows.Media.Stretch.Uniform };
+                el = new System.Windows.Controls.Image { Source = Embedded(i.ImageData), Stretch = Stretch.Uniform };
             }
             else if (i.Kind == "Linie")
             {
@@ -775,7 +775,7 @@ namespace RalveNex
             {
                 el = Strichcode(i, text);
             }
-            var tb = el as System.Windows.Controls.TextBlock;
+            var tb = el as TextBlock;
             // Fitting only ever shrinks text. The result is not allowed below KleinsteSchrift (5
             // pt), or below the item's own size when that is smaller. Example: 12 pt text that
             // fits only at 3.2 pt is set at 5 pt and may still overflow, which Befunde then
@@ -790,7 +790,7 @@ namespace RalveNex
             el.Height = i.Height * Mm;
             // The rotation uses the default origin at the element's top-left corner; Drehrahmen
             // rotates about the same corner, so the bounds check in Befunde matches what is drawn.
-            el.RenderTransform = new System.Windows.Media.RotateTransform(i.Rotation);
+            el.RenderTransform = new RotateTransform(i.Rotation);
             return el;
         }
 
@@ -807,7 +807,7 @@ namespace RalveNex
             FrameworkElement el = Punktgenau(i, text, bild);
             if (el == null)
             {
-                el = new System.Windows.Controls.Image { Source = bild, Stretch = System.Windows.Media.Stretch.Uniform };
+                el = new System.Windows.Controls.Image { Source = bild, Stretch = Stretch.Uniform };
                 RenderOptions.SetBitmapScalingMode(el, BitmapScalingMode.NearestNeighbor);
             }
             return el;
@@ -977,7 +977,7 @@ namespace RalveNex
         /// produces. Example: EAN-13 at 30 mm and 203 dpi gives floor(239.8 / 117) = 2 dots, so the
         /// image is 117 × 2 × 96 / 203 = 110.7 units wide, about 29.3 mm, centred in the box.
         /// </summary>
-        internal static System.Windows.FrameworkElement Punktgenau(LabelItem i, string text, BitmapSource bild)
+        internal static FrameworkElement Punktgenau(LabelItem i, string text, BitmapSource bild)
         {
             if (i == null || bild == null) return null;
 
@@ -1000,7 +1000,7 @@ namespace RalveNex
             var img = new System.Windows.Controls.Image
             {
                 Source = bild,
-                Stretch = System.Windows.Media.Stretch.Fill,
+                Stretch = Stretch.Fill,
                 Width = gesamt * punkte * 96.0 / dpi,
                 Height = flaeche ? zeilen * punkte * 96.0 / dpi : i.Height * Mm,
                 HorizontalAlignment = HorizontalAlignment.Center,

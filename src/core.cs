@@ -9,6 +9,7 @@
  */
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Windows.Media.Imaging;
 using System.Drawing.Printing;
@@ -17,6 +18,7 @@ using System.Windows.Threading;
 using System.Text;
 using System.Security.Cryptography;
 using System.Globalization;
+using System.Web.Script.Serialization;
 using System.Printing;
 using ZXing;
 using ZXing.Common;
@@ -160,12 +162,12 @@ namespace RalveNex
         }
 
         // Hinweise, wenn das Etikett nicht zur eingelegten Rolle oder zur Medienart passt.
-        public static System.Collections.Generic.List<string> Hinweise(
+        public static List<string> Hinweise(
             PrinterProfile p, double breite, double hoehe, bool serie, double wirklicheSeite = -1)
         {
             // Never returns null. The else-if chain adds at most one height notice, then possibly
             // a width notice and one media notice.
-            var hinweise = new System.Collections.Generic.List<string>();
+            var hinweise = new List<string>();
             if (p == null) return hinweise;
 
             double teilung = p.Teilung();
@@ -249,7 +251,7 @@ namespace RalveNex
 
         public static T Lesen<T>(string text)
         {
-            var s = new System.Web.Script.Serialization.JavaScriptSerializer();
+            var s = new JavaScriptSerializer();
             s.MaxJsonLength = Grenze;
             return s.Deserialize<T>(text);
         }
@@ -292,8 +294,8 @@ namespace RalveNex
         // Der Bibliotheksordner neben den eigenen Einstellungen.
         public static Func<string> Ordner = () =>
         {
-            string ordner = System.IO.Path.Combine(Store.Folder, "Bibliothek");
-            System.IO.Directory.CreateDirectory(ordner);
+            string ordner = Path.Combine(Store.Folder, "Bibliothek");
+            Directory.CreateDirectory(ordner);
             return ordner;
         };
 
@@ -311,8 +313,8 @@ namespace RalveNex
             o.Name = "";
             using (SHA256 sha = SHA256.Create())
             {
-                byte[] h = sha.ComputeHash(System.Text.Encoding.UTF8.GetBytes(Store.Encode(o)));
-                var s = new System.Text.StringBuilder();
+                byte[] h = sha.ComputeHash(Encoding.UTF8.GetBytes(Store.Encode(o)));
+                var s = new StringBuilder();
                 foreach (byte b in h) s.Append(b.ToString("x2"));
                 return s.ToString();
             }
@@ -325,27 +327,27 @@ namespace RalveNex
         /// longer exists are filtered out, and since callers save the list they got here, those
         /// entries vanish at the next write.
         /// </summary>
-        public static System.Collections.Generic.List<LabelItemFuerBibliothek> Liste(bool zumSpeichern = false)
+        public static List<LabelItemFuerBibliothek> Liste(bool zumSpeichern = false)
         {
-            string ziel = System.IO.Path.Combine(Ordner(), "bibliothek.json");
+            string ziel = Path.Combine(Ordner(), "bibliothek.json");
             try
             {
-                if (!System.IO.File.Exists(ziel))
-                    return new System.Collections.Generic.List<LabelItemFuerBibliothek>();
-                var s = new System.Web.Script.Serialization.JavaScriptSerializer();
+                if (!File.Exists(ziel))
+                    return new List<LabelItemFuerBibliothek>();
+                var s = new JavaScriptSerializer();
                 s.MaxJsonLength = int.MaxValue;
-                var liste = s.Deserialize<System.Collections.Generic.List<LabelItemFuerBibliothek>>(
-                    System.IO.File.ReadAllText(ziel));
-                var zurueck = new System.Collections.Generic.List<LabelItemFuerBibliothek>();
+                var liste = s.Deserialize<List<LabelItemFuerBibliothek>>(
+                    File.ReadAllText(ziel));
+                var zurueck = new List<LabelItemFuerBibliothek>();
                 if (liste != null)
                     foreach (LabelItemFuerBibliothek e in liste)
-                        if (e != null && !string.IsNullOrEmpty(e.Pfad) && System.IO.File.Exists(e.Pfad))
+                        if (e != null && !string.IsNullOrEmpty(e.Pfad) && File.Exists(e.Pfad))
                             zurueck.Add(e);
                 return zurueck;
             }
             catch when (!zumSpeichern)
             {
-                return new System.Collections.Generic.List<LabelItemFuerBibliothek>();
+                return new List<LabelItemFuerBibliothek>();
             }
         }
 
@@ -355,7 +357,7 @@ namespace RalveNex
             // Example: " a/b:c. " is trimmed and loses / and :, which gives "abc.". The trailing
             // dot is then dropped, leaving "abc". A device name such as "CON.txt" and an empty
             // result both give "Etikett". Longer names are cut to 80 characters.
-            var gut = new System.Text.StringBuilder();
+            var gut = new StringBuilder();
             string zeitweise = (name ?? "").Trim();
             for (int i = 0; i < zeitweise.Length; i++)
             {
@@ -399,25 +401,25 @@ namespace RalveNex
             // A .ralvenex file already in the library folder is used where it is. Any other file
             // is copied in, and the folders are compared as full paths ignoring case.
             bool schonDrin = dateiPfad.EndsWith(".ralvenex", StringComparison.OrdinalIgnoreCase)
-                && string.Equals(System.IO.Path.GetFullPath(System.IO.Path.GetDirectoryName(dateiPfad)),
-                    System.IO.Path.GetFullPath(ordner), StringComparison.OrdinalIgnoreCase);
+                && string.Equals(Path.GetFullPath(Path.GetDirectoryName(dateiPfad)),
+                    Path.GetFullPath(ordner), StringComparison.OrdinalIgnoreCase);
             if (!schonDrin)
             {
-                string basis = SichereDateiName(System.IO.Path.GetFileNameWithoutExtension(dateiPfad));
-                string kopie = System.IO.Path.Combine(ordner, basis + ".ralvenex");
+                string basis = SichereDateiName(Path.GetFileNameWithoutExtension(dateiPfad));
+                string kopie = Path.Combine(ordner, basis + ".ralvenex");
                 // If "Rechnung.ralvenex" exists, the copy becomes "Rechnung (2).ralvenex", then
                 // "(3)" and so on.
                 int nummer = 2;
-                while (System.IO.File.Exists(kopie))
-                    kopie = System.IO.Path.Combine(ordner, basis + " (" + nummer++ + ").ralvenex");
-                System.IO.File.Copy(dateiPfad, kopie);
+                while (File.Exists(kopie))
+                    kopie = Path.Combine(ordner, basis + " (" + nummer++ + ").ralvenex");
+                File.Copy(dateiPfad, kopie);
                 dateiPfad = kopie;
             }
 
             // The index is read after copying. The group and pin of an earlier entry for the same
             // path carry over, while the viewed time is reset to now.
             var liste = Liste(true);
-            string voll = System.IO.Path.GetFullPath(dateiPfad);
+            string voll = Path.GetFullPath(dateiPfad);
             LabelItemFuerBibliothek alt = liste.FirstOrDefault(x => x != null
                 && string.Equals(x.Pfad, voll, StringComparison.OrdinalIgnoreCase));
             var eintrag = new LabelItemFuerBibliothek
@@ -433,10 +435,10 @@ namespace RalveNex
             // library folder.
             if (vorschau != null)
             {
-                string bild = System.IO.Path.GetFileNameWithoutExtension(dateiPfad) + ".png";
+                string bild = Path.GetFileNameWithoutExtension(dateiPfad) + ".png";
                 var png = new PngBitmapEncoder();
                 png.Frames.Add(BitmapFrame.Create(vorschau));
-                using (System.IO.FileStream f = System.IO.File.Create(System.IO.Path.Combine(ordner, bild)))
+                using (FileStream f = File.Create(Path.Combine(ordner, bild)))
                     png.Save(f);
                 eintrag.Vorschau = bild;
             }
@@ -460,7 +462,7 @@ namespace RalveNex
                 }
             }
             Verdraengt = Begrenzen(liste, Grenze);
-            Store.Save(System.IO.Path.Combine(ordner, "bibliothek.json"), Store.Encode(liste));
+            Store.Save(Path.Combine(ordner, "bibliothek.json"), Store.Encode(liste));
             return eintrag;
         }
 
@@ -472,16 +474,16 @@ namespace RalveNex
         {
             var liste = Liste(true);
             liste.RemoveAll(x => string.Equals(x.Pfad, eintrag.Pfad, StringComparison.OrdinalIgnoreCase));
-            Store.Save(System.IO.Path.Combine(Ordner(), "bibliothek.json"), Store.Encode(liste));
+            Store.Save(Path.Combine(Ordner(), "bibliothek.json"), Store.Encode(liste));
             if (!string.IsNullOrEmpty(eintrag.Vorschau))
-                try { System.IO.File.Delete(System.IO.Path.Combine(Ordner(), eintrag.Vorschau)); }
+                try { File.Delete(Path.Combine(Ordner(), eintrag.Vorschau)); }
                 catch { }
         }
 
         // Wirft einen Eintrag weg, der nicht angeheftet ist, bis die Liste kleiner ist –
         // von hinten, also vom Ältesten. Besser ein alter Eintrag als der, den man gerade
         // gemerkt hat. Gibt die Zahl der weggeworfenen Einträge zurück.
-        internal static int Begrenzen(System.Collections.Generic.List<LabelItemFuerBibliothek> liste, int grenze)
+        internal static int Begrenzen(List<LabelItemFuerBibliothek> liste, int grenze)
         {
             // Example: with 1002 entries and a limit of 1000, the last two are dropped if
             // unpinned. Pinned ones are passed over and older unpinned entries further up go
@@ -499,7 +501,7 @@ namespace RalveNex
         }
 
         // Der Eintrag, der zu dieser Vorlage gehört, falls es einen gibt.
-        public static string Doppelganger(System.Collections.Generic.List<LabelItemFuerBibliothek> liste, string merkmal)
+        public static string Doppelganger(List<LabelItemFuerBibliothek> liste, string merkmal)
         {
             // Returns the path of the first entry whose fingerprint matches, ignoring case, or
             // null when none matches or the fingerprint is empty.
@@ -514,7 +516,7 @@ namespace RalveNex
         {
             // Example: "  Versand\t2  " becomes "Versand2". The result is cut to 24 characters and
             // trimmed again. It may end up empty, and Gruppen then ignores it.
-            var s = new System.Text.StringBuilder();
+            var s = new StringBuilder();
             string n = (name ?? "").Trim();
             for (int i = 0; i < n.Length; i++)
             {
@@ -538,7 +540,7 @@ namespace RalveNex
                 && string.Equals(x.Pfad, pfad, StringComparison.OrdinalIgnoreCase));
             if (e == null) return false;
             tun(e);
-            try { Store.Save(System.IO.Path.Combine(Ordner(), "bibliothek.json"), Store.Encode(liste)); }
+            try { Store.Save(Path.Combine(Ordner(), "bibliothek.json"), Store.Encode(liste)); }
             catch { return false; }
             return true;
         }
@@ -562,11 +564,11 @@ namespace RalveNex
         }
 
         // Die Schubladen, die schon benutzt sind, alphabetisch.
-        public static System.Collections.Generic.List<string> Gruppen()
+        public static List<string> Gruppen()
         {
             // Keeps the first spelling of each name, treating names that differ only in case as
             // the same. The result is sorted with the current culture.
-            var alle = new System.Collections.Generic.List<string>();
+            var alle = new List<string>();
             foreach (LabelItemFuerBibliothek e in Liste())
             {
                 if (e == null) continue;
