@@ -1455,7 +1455,7 @@ namespace RalveNex
             check(r.Warnings.Any(w => w.Contains("MRT_Poster")), "BarTender: die wirklich fehlende Schriftart wird gemeldet");
             // Fonts that are installed must not show up in any warning.
             check(!r.Warnings.Any(w => w.Contains("Calibri") || w.Contains("Bodoni")), "BarTender: vorhandene Schriftarten werden nicht mehr als ersetzt gemeldet");
-            check(doc.Items.Count <= 500, "BarTender: Objektzahl bleibt innerhalb der Grenze");
+            check(doc.Items.Count <= Fmt.MaxItems, "BarTender: Objektzahl bleibt innerhalb der Grenze");
             // An empty list from Render.Check means the document fits the printable area.
             check(Render.Check(doc, null, 1).Count == 0, "BarTender: das Ergebnis passt auf die Druckflaeche und laesst sich drucken");
             // An encode and decode round trip must keep the number of items.

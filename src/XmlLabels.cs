@@ -705,8 +705,8 @@ namespace RalveNex
         /// </summary>
         static void Finish(LabelItem item, LabelDocument doc)
         {
-            if (double.IsNaN(item.Width)  || item.Width  <= 0) item.Width  = 5;
-            if (double.IsNaN(item.Height) || item.Height <= 0) item.Height = 5;
+            if (double.IsNaN(item.Width)  || item.Width  <= 0) item.Width  = Fmt.MinSide;
+            if (double.IsNaN(item.Height) || item.Height <= 0) item.Height = Fmt.MinSide;
             if (double.IsNaN(item.X) || item.X < 0) item.X = 0;
             if (double.IsNaN(item.Y) || item.Y < 0) item.Y = 0;
             doc.Items.Add(item);
